@@ -32,9 +32,9 @@ public abstract class AgentTest : IEventStore
         return Task.CompletedTask;
     }
 
-    protected Task Hear(object what)
+    protected Task Hear<T>(T what)
     {
-        Heard.Add(what);
+        Heard.Add(what!);
         return Task.CompletedTask;
     }
 
@@ -44,9 +44,8 @@ public abstract class AgentTest : IEventStore
         => Hear(found.Map(s => (object)s.UniqueId).GetOrElse(() => "none"));
 
     protected static VisualizationSettingsSnapshot Snapshot(Guid componentUId, string fileName = "settings.json") =>
-        new(uniqueId: Guid.NewGuid(), componentUId: componentUId, visualizationCapabilities: VisualizationCapabilities.Web,
-            webStartScreen: new WebStartScreen("Overview"), embeddedStartScreen: new EmbeddedStartScreen(90, "Panel"),
-            fileName: fileName, no: 3);
+        new(Guid.NewGuid(), componentUId, VisualizationCapabilities.Web, new WebStartScreen("Overview"),
+            new EmbeddedStartScreen(90, "Panel"), fileName, 3);
 }
 
 public class RepositoryTests : AgentTest
@@ -64,6 +63,8 @@ public class RepositoryTests : AgentTest
 
     private Task<Option<VisualizationSettings>> Load(Guid componentUId) =>
         _repository.Ask<Option<VisualizationSettings>>(new LoadVisualizationSettingsByComponentUid(componentUId));
+
+    private async Task<VisualizationSettings> Stored() => (await Load(_component)).GetOrElse(() => null!);
 
     [Fact]
     public async Task AddNewScreen_stores_and_a_duplicate_faults_to_the_error_handler()
@@ -97,7 +98,7 @@ public class RepositoryTests : AgentTest
         await _repository.Send(new CreateVisualizationSettings(other, Hear, Failed));
         Assert.Single(Errors);
         Assert.Equal("failure", Heard[^1]);
-        Assert.Equal(3, (await Load(_component)).GetOrElse(() => null!).Version);
+        Assert.Equal(3, (await Stored()).Version);
     }
 
     [Fact]
@@ -111,36 +112,35 @@ public class RepositoryTests : AgentTest
     public async Task UpdateVisualizationSettingsByComponentUId_applies_the_update_with_the_next_version()
     {
         await _repository.Send(new UpdateVisualizationSettingsByComponentUId(_component,
-            s => s.WebStartScreen = new WebStartScreen("Alarms"), u => Hear(u), Failed));
+            s => s.WebStartScreen = new WebStartScreen("Alarms"), Hear, Failed));
         Assert.Equal(Unit.Default, Heard[^1]);
-        var stored = (await Load(_component)).GetOrElse(() => null!);
-        Assert.Equal((4, "Alarms"), (stored.Version, stored.WebStartScreen.ScreenName));
+        Assert.Equal((4, "Alarms"), ((await Stored()).Version, (await Stored()).WebStartScreen.ScreenName));
     }
 
     [Fact]
     public async Task UpdateVisualizationSettingsByComponentUId_fails_for_an_unknown_component_or_a_throwing_update()
     {
-        await _repository.Send(new UpdateVisualizationSettingsByComponentUId(Guid.NewGuid(), _ => { }, u => Hear(u), Failed));
+        await _repository.Send(new UpdateVisualizationSettingsByComponentUId(Guid.NewGuid(), _ => { }, Hear, Failed));
         await _repository.Send(new UpdateVisualizationSettingsByComponentUId(_component, s =>
         {
             s.WebStartScreen = new WebStartScreen("Alarms");
             throw new InvalidOperationException("update");
-        }, u => Hear(u), Failed));
+        }, Hear, Failed));
         Assert.Equal(2, Errors.Count);
         Assert.Equal(["failure", "failure"], Heard.Skip(1));
-        var stored = (await Load(_component)).GetOrElse(() => null!);
+        var stored = await Stored();
         Assert.Equal((3, "Overview"), (stored.Version, stored.WebStartScreen.ScreenName));
     }
 
     [Fact]
     public async Task VerifyComponentVersion_succeeds_only_for_the_stored_version()
     {
-        await _repository.Send(new VerifyComponentVersion(_component, 3, u => Hear(u), Failed));
+        await _repository.Send(new VerifyComponentVersion(_component, 3, Hear, Failed));
         Assert.Equal(Unit.Default, Heard[^1]);
-        await _repository.Send(new VerifyComponentVersion(_component, 4, u => Hear(u), Failed));
+        await _repository.Send(new VerifyComponentVersion(_component, 4, Hear, Failed));
         Assert.Equal("failure", Heard[^1]);
         Assert.Empty(Errors);
-        await _repository.Send(new VerifyComponentVersion(Guid.NewGuid(), 3, u => Hear(u), Failed));
+        await _repository.Send(new VerifyComponentVersion(Guid.NewGuid(), 3, Hear, Failed));
         Assert.Equal("failure", Heard[^1]);
         Assert.Single(Errors);
     }
@@ -163,7 +163,7 @@ public class RepositoryTests : AgentTest
         Assert.Equal([new RemoveEventStream(_snapshot.UniqueId.ToString()), new RemoveEventStream(second.UniqueId.ToString())],
             Commands);
         Assert.Equal("reset", Heard[^1]);
-        Assert.Null((await Load(_component)).GetOrElse(() => null!));
+        Assert.Null(await Stored());
     }
 
     [Fact]
