@@ -93,7 +93,7 @@ internal sealed class VisualizationSettingsSerializer
                                         }));
 
     /// <summary>
-    /// Deserialization produces a snapshot with a fresh UniqueId and a "no" of 0, so loading the
+    /// Deserialization produces a snapshot with a fresh UniqueId and a Version of 0, so loading the
     /// same file twice yields two distinct identities. Only the start-screen names and rotation
     /// angle come from the file, while the component id, capabilities and file name come from the
     /// request.
@@ -112,7 +112,7 @@ internal sealed class VisualizationSettingsSerializer
                                 embeddedStartScreen: new EmbeddedStartScreen(storeModel.EmbeddedStartScreenRotateAngle,
                                     storeModel.EmbeddedStartScreenName),
                                 fileName: command.FileName,
-                                no: 0));
+                                version: 0));
 
     /// <summary>
     /// This is the on-disk shape: only these three properties are persisted.

@@ -34,7 +34,7 @@ namespace SvgVisualization.Application.Domain.VisualizationSettings
         WebStartScreen webStartScreen,
         EmbeddedStartScreen embeddedStartScreen,
         string fileName,
-        int no)
+        int version)
     {
         public Guid UniqueId { get; } = uniqueId;
         public Guid ComponentUId { get; } = componentUId;
@@ -42,7 +42,7 @@ namespace SvgVisualization.Application.Domain.VisualizationSettings
         public WebStartScreen WebStartScreen { get; } = webStartScreen;
         public EmbeddedStartScreen EmbeddedStartScreen { get; } = embeddedStartScreen;
         public string FileName { get; } = fileName;
-        public int Version { get; } = no;
+        public int Version { get; } = version;
     }
 
     public sealed class VisualizationSettings(VisualizationSettingsSnapshot snapshot)
@@ -55,8 +55,8 @@ namespace SvgVisualization.Application.Domain.VisualizationSettings
 
         public VisualizationSettingsSnapshot CreateSnapshot() => CreateSnapshot(Version);
 
-        public VisualizationSettingsSnapshot CreateSnapshot(int no)
+        public VisualizationSettingsSnapshot CreateSnapshot(int version)
             => new(UniqueId, ComponentUId, snapshot.VisualizationCapabilities, WebStartScreen, EmbeddedStartScreen,
-                snapshot.FileName, no);
+                snapshot.FileName, version);
     }
 }
