@@ -92,7 +92,7 @@ namespace SvgVisualization.DAL
 
         private Task Handle(UpdateVisualizationSettingsByComponentUId c)
         {
-            bool TaskToUpdateSelector(VisualizationSettingsSnapshot task) => task.ComponentUId == c.ComponentUId;
+            bool SettingsToUpdateSelector(VisualizationSettingsSnapshot settings) => settings.ComponentUId == c.ComponentUId;
 
             Result<Unit> UpdateSettings((VisualizationSettingsSnapshot snapshot, VisualizationSettings settings) a)
             {
@@ -106,7 +106,7 @@ namespace SvgVisualization.DAL
 
             // Works on a fresh VisualizationSettings built from the stored snapshot, so if
             // c.Update throws, the stored snapshot stays unchanged.
-            return _visualizationSettings.Values.SingleOrDefault(TaskToUpdateSelector)
+            return _visualizationSettings.Values.SingleOrDefault(SettingsToUpdateSelector)
                 .AsOption()
                 .ToResult()
                 .Select(snapshot => (snapshot, settings: new VisualizationSettings(snapshot)))
