@@ -74,7 +74,7 @@ namespace SvgVisualization.DAL
             return
                 _visualizationSettings.Values.SingleOrDefault(settings => settings.ComponentUId == c.ComponentUId)
                     .AsOption()
-                    .Map<VisualizationSettings>(snapshot => new VisualizationSettings(snapshot));
+                    .Map(snapshot => new VisualizationSettings(snapshot));
         }
 
         private Task Handle(VerifyComponentVersion c)
@@ -124,7 +124,7 @@ namespace SvgVisualization.DAL
             // Every event stream is removed first and the dictionary is cleared only afterwards;
             // if any removal faults, the entries are kept.
             return Task.WhenAll(_visualizationSettings.Keys.Select(uniqueId =>
-                    _eventStore.Send(new RemoveEventStream(uniqueId.ToString()) as EventStoreCommand)))
+                    _eventStore.Send(new RemoveEventStream(uniqueId.ToString()))))
                 .Then(_visualizationSettings.Clear)
                 .Then(command.OnReset);
         }
